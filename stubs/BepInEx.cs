@@ -80,9 +80,10 @@ namespace BepInEx.Configuration
             foreach (string raw in File.ReadAllLines(configPath))
             {
                 string line = raw.Trim();
+                int equals = line.IndexOf('=');
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
-                else if (line.IndexOf('=') > 0) fileValues[(section, line.Substring(0, line.IndexOf('=')).Trim())] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (equals > 0) fileValues[(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
             }
         }
 
@@ -97,7 +98,7 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry) => SettingChanged?.Invoke(this, EventArgs.Empty);
+        internal void OnSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
 
         public IEnumerator<ConfigEntryBase> GetEnumerator() => entries.Values.GetEnumerator();
 
@@ -150,7 +151,7 @@ namespace BepInEx.Configuration
             {
                 if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
                 this.value = value;
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.OnSettingChanged();
             }
         }
 

@@ -263,14 +263,15 @@ namespace TjalfesMarrow
 
             try
             {
-                // Everything made for the previous look is destroyed before the new one is made.
-                // Without this, every change of the look settings would leave its materials,
-                // textures and sprites behind.
+                // The textures and sprites made for the previous look are destroyed before the new
+                // one is made. Without this, every change of the look settings would leave them
+                // behind. The materials stay and are tinted again below, because the amulets that
+                // already exist in the world share them with the prefab.
                 foreach (UnityEngine.Object witness in madeForLook)
                 {
-                    if (witness != null) UnityEngine.Object.Destroy(witness);
+                    if (witness != null && !(witness is Material)) UnityEngine.Object.Destroy(witness);
                 }
-                madeForLook.Clear();
+                madeForLook.RemoveAll(witness => !(witness is Material));
 
                 // Holds one tinted copy per source texture, shared by every material that uses it.
                 // A failed copy is stored as null, so it is not tried again within this pass.
@@ -279,16 +280,20 @@ namespace TjalfesMarrow
                 {
                     // A renderer that has been destroyed is skipped.
                     if (entry.Key == null) continue;
+                    Material[] current = entry.Key.sharedMaterials;
                     Material[] made = new Material[entry.Value.Length];
                     for (int i = 0; i < made.Length; i++)
                     {
                         // An empty material slot stays empty.
                         if (entry.Value[i] == null) continue;
-                        // Each material is a new copy of the remembered original. Every look is
-                        // therefore tinted from the original colours, and repeated changes do not
-                        // tint an already tinted colour.
-                        Material material = new Material(entry.Value[i]);
-                        madeForLook.Add(material);
+                        // Each material is a copy of the remembered original: made by the first look,
+                        // and set back to the original by each later one. Every look is therefore
+                        // tinted from the original colours, and repeated changes do not tint an
+                        // already tinted colour.
+                        bool kept = i < current.Length && madeForLook.Contains(current[i]);
+                        Material material = kept ? current[i] : new Material(entry.Value[i]);
+                        if (kept) material.CopyPropertiesFromMaterial(entry.Value[i]);
+                        else madeForLook.Add(material);
                         if (material.HasProperty("_MainTex") && material.mainTexture != null)
                         {
                             Texture original = material.mainTexture;

@@ -145,6 +145,12 @@ namespace UnityEngine
             set => SetColor("_Color", value);
         }
 
+        public void CopyPropertiesFromMaterial(Material mat)
+        {
+            properties.Clear();
+            foreach (KeyValuePair<string, object> property in mat.properties) properties.Add(property.Key, property.Value);
+        }
+
         public bool HasProperty(string name) => properties.ContainsKey(name);
 
         public Color GetColor(string name) => properties.TryGetValue(name, out object color) ? (Color)color : default;

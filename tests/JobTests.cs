@@ -85,9 +85,15 @@ namespace TjalfesMarrow.Tests
             Assert.Equal(0.9f, ((Texture2D)ring.mainTexture).GetPixels()[0].r, 3);
             Assert.Equal(0.3f, ring.color.b, 3);
 
+            // An amulet already in the world shares the prefab's materials and follows the new look too.
+            GameObject dropped = UnityEngine.Object.Instantiate(Prefab("TjalfesMarrow"));
             Plugin.LookGrey.Value = 0f;
-            amulet = Prefab("TjalfesMarrow").GetComponent<Renderer>().sharedMaterials[0];
-            Assert.Equal(0.875f, ((Texture2D)amulet.mainTexture).GetPixels()[0].g, 3);
+            foreach (GameObject shown in new[] { Prefab("TjalfesMarrow"), dropped })
+            {
+                amulet = shown.GetComponent<Renderer>().sharedMaterials[0];
+                Assert.True(amulet && amulet.mainTexture);
+                Assert.Equal(0.875f, ((Texture2D)amulet.mainTexture).GetPixels()[0].g, 3);
+            }
             Assert.Equal(0.8125f, Shared("TjalfesMarrow").m_icons[0].texture.GetPixels()[0].g, 3);
         }
 

@@ -130,7 +130,7 @@ namespace UnityEngine
         public Material(Material source)
         {
             name = source.name;
-            properties = new Dictionary<string, object>(source.properties);
+            CopyPropertiesFromMaterial(source);
         }
 
         public Texture mainTexture

@@ -267,11 +267,11 @@ namespace TjalfesMarrow
                 // one is made. Without this, every change of the look settings would leave them
                 // behind. The materials stay and are tinted again below, because the amulets that
                 // already exist in the world share them with the prefab.
-                foreach (UnityEngine.Object witness in madeForLook)
+                foreach (UnityEngine.Object old in madeForLook)
                 {
-                    if (witness != null && !(witness is Material)) UnityEngine.Object.Destroy(witness);
+                    if (old != null && !(old is Material)) UnityEngine.Object.Destroy(old);
                 }
-                madeForLook.RemoveAll(witness => !(witness is Material));
+                madeForLook.RemoveAll(old => !(old is Material));
 
                 // Holds one tinted copy per source texture, shared by every material that uses it.
                 // A failed copy is stored as null, so it is not tried again within this pass.

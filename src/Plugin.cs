@@ -446,7 +446,7 @@ namespace TjalfesMarrow
             // The mould path is used only when the setting asks for it and the mould, the cast and
             // the cast recipe all exist. When any of them is missing, the amulet falls back to the
             // direct recipe even with 'Mould needed' true.
-            bool more = MouldNeeded.Value && mould != null && cast != null && castRecipe != null;
+            bool withMould = MouldNeeded.Value && mould != null && cast != null && castRecipe != null;
             List<Piece.Requirement> list = new List<Piece.Requirement>();
             // Example: "Pearl:3:1" gives 3 pearls plus 1 per level. A missing or unreadable amount
             // becomes 1, and amounts are at least 1. The per-level amount is at least 0. Unknown
@@ -463,13 +463,13 @@ namespace TjalfesMarrow
             }
             // While crafting is allowed, exactly one of the two recipes is enabled: the direct one
             // or the cast one.
-            recipe.m_enabled = Craftable.Value && !more;
+            recipe.m_enabled = Craftable.Value && !withMould;
             recipe.m_craftingStation = FindStation(Station.Value);
             recipe.m_minStationLevel = Mathf.Max(1, StationLevel.Value);
             recipe.m_resources = list.ToArray();
             if (castRecipe != null)
             {
-                castRecipe.m_enabled = Craftable.Value && more;
+                castRecipe.m_enabled = Craftable.Value && withMould;
                 castRecipe.m_craftingStation = FindStation(CastStation.Value);
                 castRecipe.m_minStationLevel = Mathf.Max(1, CastStationLevel.Value);
                 List<Piece.Requirement> castList = new List<Piece.Requirement>();
